@@ -85,7 +85,13 @@ namespace MelriVan.Windows {
             return Path.Combine(Tools, HasNew(model) || !HasOld(model) ? NewFile(model) : OldFile(model));
         }
         static string ModelUrl(string model) {
-            return "https://huggingface.co/" + SpecOf(model).Repo + "/resolve/main/" + NewFile(model);
+            return Site("https://huggingface.co") + "/" + SpecOf(model).Repo + "/resolve/main/" + NewFile(model);
+        }
+        // Los dos sitios de descarga (huggingface.co y GitHub). MELRIVAN_DESCARGAS los cambia por
+        // otro sitio con las mismas rutas, p. ej. el de prueba en esta computadora.
+        static string Site(string real) {
+            string other = Environment.GetEnvironmentVariable("MELRIVAN_DESCARGAS");
+            return string.IsNullOrEmpty(other) ? real : other.TrimEnd('/');
         }
         static string ModelSize(string model) { return SpecOf(model).Size; }
 
@@ -271,7 +277,7 @@ namespace MelriVan.Windows {
         static string FindLlamaZip(string engine) {
             using (var c = new WebClient()) {
                 c.Headers.Add("User-Agent", "MelriVan");
-                string json = c.DownloadString("https://api.github.com/repos/ggml-org/llama.cpp/releases?per_page=10");
+                string json = c.DownloadString(Site("https://api.github.com") + "/repos/ggml-org/llama.cpp/releases?per_page=10");
                 if (engine == "vulkan") {
                     Match v = Regex.Match(json, "\"browser_download_url\"\\s*:\\s*\"(https://[^\"]+/llama-b\\d+-bin-win-vulkan-x64\\.zip)\"");
                     if (v.Success) return v.Groups[1].Value;

@@ -17,8 +17,8 @@ namespace MelriVan.Windows.Tests {
   // los suplentes de stubs/bin en el PATH y la entrada y salida del suplente de WebView2 a mano.
   sealed class App : IDisposable {
     public static readonly string Root = FindRoot();
-    public static readonly string Exe = Path.Combine(Root, "src", "bin",
-      new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent.Name, "net48", "MelriVan.exe");
+    public static readonly string Config = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent.Name;
+    public static readonly string Exe = Path.Combine(Root, "src", "bin", Config, "net48", "MelriVan.exe");
 
     public readonly string Home;
     public readonly Process Proc;
