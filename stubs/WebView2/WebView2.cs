@@ -97,7 +97,7 @@ namespace Microsoft.Web.WebView2.Core {
         line = line.Trim();
         if (line.Length == 0) continue;
         string answer;
-        try { answer = Run(line); } catch (Exception e) { answer = "exception: " + (e.InnerException ?? e).Message; }
+        try { answer = Run(line); } catch (Exception e) { answer = "exception: " + e.GetBaseException().Message; }
         Console.WriteLine(answer);
       }
       try { _view.BeginInvoke((Action)(() => _view.FindForm()?.Close())); } catch { }
