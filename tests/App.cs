@@ -46,17 +46,17 @@ namespace MelriVan.Windows.Tests {
     public string LocalData(params string[] parts) { return Path.Combine(new[] { Home, ".local", "share", "MelriVan" }.Concat(parts).ToArray()); }
 
     // Una línea al suplente y su respuesta.
-    public string Call(string line, int seconds = 90) {
+    public string Call(string line) {
       Proc.StandardInput.WriteLine(line);
       Proc.StandardInput.Flush();
       var answer = Proc.StandardOutput.ReadLineAsync();
-      Assert.True(answer.Wait(seconds * 1000), "sin respuesta a " + line);
+      Assert.True(answer.Wait(90000), "sin respuesta a " + line);
       return answer.Result;
     }
 
     // Repite la llamada hasta que la respuesta cumpla la condición.
-    public string Until(string line, Func<string, bool> ok, int seconds = 90) {
-      var end = DateTime.Now.AddSeconds(seconds);
+    public string Until(string line, Func<string, bool> ok) {
+      var end = DateTime.Now.AddSeconds(90);
       string r;
       while (!ok(r = Call(line))) {
         Assert.True(DateTime.Now < end, line + " sigue en «" + r + "»");
@@ -66,15 +66,22 @@ namespace MelriVan.Windows.Tests {
     }
 
     // El título de la ventana, tal como lo ve el servidor X.
-    public static string Title() {
-      var p = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true });
-      var m = Regex.Match(p.StandardOutput.ReadToEnd(), "\"(MelriVan para Windows[^\"]*)\"");
+    public static string Title() { return Regex.Match(Run("xwininfo", "-root -tree"), "\"(MelriVan para Windows[^\"]*)\"").Groups[1].Value; }
+
+    // Corre una orden hasta el final (con HOME = home si se da) y devuelve lo que escribió.
+    public static string Run(string exe, string args, string home = null) {
+      var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = home ?? Root };
+      if (home != null) psi.EnvironmentVariables["HOME"] = home;
+      var p = Process.Start(psi);
+      var err = p.StandardError.ReadToEndAsync();
+      var output = p.StandardOutput.ReadToEnd();
       p.WaitForExit();
-      return m.Groups[1].Value;
+      err.Wait();
+      return output;
     }
 
-    public static void Eventually(Func<bool> ok, string what, int seconds = 30) {
-      var end = DateTime.Now.AddSeconds(seconds);
+    public static void Eventually(Func<bool> ok, string what) {
+      var end = DateTime.Now.AddSeconds(30);
       while (!ok()) { Assert.True(DateTime.Now < end, what); Thread.Sleep(200); }
     }
 
@@ -92,8 +99,8 @@ namespace MelriVan.Windows.Tests {
       return port;
     }
 
-    public static void WaitPort(int port, int seconds = 30) {
-      Eventually(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch { return false; } }, "nada escucha en " + port, seconds);
+    public static void WaitPort(int port) {
+      Eventually(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch { return false; } }, "nada escucha en " + port);
     }
 
     static string FindRoot() {

@@ -18,7 +18,7 @@ namespace MelriVan.Windows.Tests {
   }
 
   public class CameraTests {
-    static string Result(App app, string id) { return app.Until("MelriVanWindows.CameraResult(\"" + id + "\")", r => r.Length > 0); }
+    internal static string Result(App app, string id) { return app.Until("MelriVanWindows.CameraResult(\"" + id + "\")", r => r.Length > 0); }
 
     [Fact]
     public void PhotoComesAsJpegOfTheWidthAndADeadPortIsExplained() {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -22,23 +21,15 @@ namespace MelriVan.Windows.Tests {
 
     public static Downloads Start() {
       var dir = App.NewHome();
-      Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 -keyout key.pem -out cert.pem", dir);
+      App.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 -keyout key.pem -out cert.pem", dir);
       return new Downloads(dir, App.FreePort());
     }
 
     // El programa con su carpeta de usuario, que confía (Mono) en el certificado del sitio.
     public App Open(string url = null) {
       var home = App.NewHome();
-      Run("cert-sync", "--user " + Cert, home);
+      App.Run("cert-sync", "--user " + Cert, home);
       return new App("http://127.0.0.1:1/", home, null, "MELRIVAN_DESCARGAS=" + (url ?? Url));
-    }
-
-    static void Run(string exe, string args, string home) {
-      var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, WorkingDirectory = home, RedirectStandardOutput = true, RedirectStandardError = true };
-      psi.EnvironmentVariables["HOME"] = home;
-      var p = Process.Start(psi);
-      p.StandardOutput.ReadToEnd();
-      p.WaitForExit();
     }
   }
 

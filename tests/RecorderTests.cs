@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -9,9 +8,7 @@ namespace MelriVan.Windows.Tests {
   public class RecorderTests {
     // Segundos de vídeo que ffprobe lee del archivo (0 si no se puede reproducir).
     static double Seconds(string mp4) {
-      var p = Process.Start(new ProcessStartInfo("ffprobe", "-v error -show_entries format=duration -of csv=p=0 \"" + mp4 + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-      var s = p.StandardOutput.ReadToEnd().Trim();
-      p.WaitForExit();
+      var s = App.Run("ffprobe", "-v error -show_entries format=duration -of csv=p=0 \"" + mp4 + "\"").Trim();
       double d;
       return double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d) ? d : 0;
     }
@@ -67,9 +64,9 @@ namespace MelriVan.Windows.Tests {
         var dir = Path.Combine(app.Home, "MelriVan", "Grabaciones", "caja");
         Directory.CreateDirectory(dir);
         var rec = Path.Combine(dir, "2026-07-30_09-00-00.mp4");
-        Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i testsrc=size=640x360:rate=10 -t 6 -c:v libx264 -g 10 \"" + rec + "\"") { UseShellExecute = false }).WaitForExit();
+        App.Run("ffmpeg", "-v error -f lavfi -i testsrc=size=640x360:rate=10 -t 6 -c:v libx264 -g 10 \"" + rec + "\"");
         var id = app.Call("MelriVanWindows.RecordCut(\"" + rec + "\", 1.5, 3)");
-        var r = app.Until("MelriVanWindows.CameraResult(\"" + id + "\")", x => x.Length > 0);
+        var r = CameraTests.Result(app, id);
         Assert.Matches("^ok:" + Regex.Escape(Path.Combine(app.Home, "MelriVan", "Fotos de caja", "Recortes")) + @"/[\d_-]+\.mp4$", r);
         Assert.InRange(Seconds(r.Substring(3)), 2.5, 3.5);
         var outside = Path.Combine(app.Home, "x.mp4");
