@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace MelriVan.Windows.Tests {
@@ -15,6 +16,30 @@ namespace MelriVan.Windows.Tests {
         Assert.Equal("MelriVan para Windows · Tienda de prueba", App.Title());
         Assert.Equal("ok", app.Call("navigate " + site.Url + "otra.html"));
         App.Eventually(() => App.Title() == "MelriVan para Windows · Otra página", "no se siguió el enlace de la app");
+      }
+    }
+
+    [Fact]
+    public void FullscreenFromThePageAndF11AndCtrlF5Reloads() {
+      using (var site = Site.Start())
+      using (var app = new App(site.Url)) {
+        App.Eventually(() => App.Title() == "MelriVan para Windows · Tienda de prueba", "la página no cargó");
+        var win = App.Run("xdotool", "search --name \"MelriVan para Windows\"").Split('\n')[0];
+        // Los bordes que la ventana pide al servidor X: con ellos y sin ellos.
+        const string framed = "0x3, 0x3e, 0x7e, 0x0, 0x0", bare = "0x3, 0x3, 0x0, 0x0, 0x0";
+        Action<string, string> expect = (hints, what) => App.Eventually(() => App.Run("xprop", "-id " + win + " _MOTIF_WM_HINTS").Contains(hints), what);
+        expect(framed, "no arrancó con bordes");
+        app.Call("MelriVanWindows.Fullscreen(true)");
+        expect(bare, "Fullscreen(true) dejó los bordes");
+        app.Call("MelriVanWindows.Fullscreen(false)");
+        expect(framed, "Fullscreen(false) no devolvió los bordes");
+        App.Run("xdotool", "key --window " + win + " F11");
+        expect(bare, "F11 no puso la pantalla completa");
+        App.Run("xdotool", "key --window " + win + " F11");
+        expect(framed, "el segundo F11 no la quitó");
+        site.Put("index.html", Encoding.UTF8.GetBytes("<title>Recargada</title>"));
+        App.Run("xdotool", "key --window " + win + " ctrl+F5");
+        App.Eventually(() => App.Title() == "MelriVan para Windows · Recargada", "Ctrl+F5 no recargó la página");
       }
     }
 
