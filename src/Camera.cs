@@ -160,7 +160,7 @@ internal static class Camera {
       // Invariant culture keeps a dot as the decimal mark, so the JSON stays valid under a Spanish
       // locale.
       return "{\"deleted\":" + deleted + ",\"mb\":" + (total / 1048576.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "}";
-    } catch (Exception e) { return "{\"deleted\":0,\"error\":\"" + e.Message.Replace("\"", "'") + "\"}"; }
+    } catch (Exception e) { return "{\"deleted\":0,\"error\":" + Bridge.Json(e.Message) + "}"; }
   }
 
   public static string OpenPhotosFolder() {

@@ -243,6 +243,7 @@ namespace MelriVan.Windows {
                     string engine = WantGpu() ? "vulkan" : "cpu";
                     if (ServerExe().Length == 0 || (engine == "vulkan" && Engine() != "vulkan") || (SpecOf(model).Big && !HasNew(model))) {
                         string zipPath = Path.Combine(Tools, "llama.zip");
+                        File.Delete(zipPath); // lo cortado de un intento anterior puede ser de otra versión
                         Download(FindLlamaZip(engine), zipPath, "el programa");
                         lock (Gate) StopLocked(); // el archivo está en uso mientras corre
                         foreach (string vieja in Directory.GetDirectories(Tools, "bin-*")) {
@@ -365,6 +366,7 @@ namespace MelriVan.Windows {
             lock (Gate) {
                 if (_server != null && !_server.HasExited && _serverModel == model) return;
                 fresh = true;
+                if (_server != null && !_server.HasExited) Slot("save", _serverModel); // la memoria del otro modelo
                 StopLocked();
                 string exe = ServerExe();
                 if (exe.Length == 0) throw new Exception(
@@ -447,6 +449,7 @@ namespace MelriVan.Windows {
 
         static void StopLocked() {
             try { if (_server != null && !_server.HasExited) _server.Kill(); } catch { }
+            if (_server != null) _server.Dispose();
             _server = null;
             _serverModel = "";
         }

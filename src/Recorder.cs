@@ -59,6 +59,7 @@ namespace MelriVan.Windows {
               if (!p.WaitForExit(5000)) { try { p.Kill(); } catch { } }
             }
             job.LastError = err.Wait(1000) ? err.Result.Trim() : "";
+            job.Proc = null; p.Dispose();   // sus manejadores y tuberías no se acumulan entre reintentos
           } catch (Exception ex) { job.LastError = ex.Message; }
         } else job.LastError = pre;
         if (!job.Stop.IsCancellationRequested) job.Stop.Token.WaitHandle.WaitOne(15000);

@@ -1,7 +1,8 @@
 #!/usr/bin/python3
 # SUPLENTE de los sitios de donde LocalAi baja la IA: la lista de versiones de llama.cpp (GitHub),
 # con un .zip que trae el suplente de llama-server.exe, y los modelos .gguf (huggingface.co, en
-# <repo>/resolve/main/<archivo>). Sirve por HTTPS en 127.0.0.1 con el certificado que se le da.
+# <repo>/resolve/main/<archivo>), desde el byte que pida un Range. Sirve por HTTPS en 127.0.0.1 con
+# el certificado que se le da.
 #   /usr/bin/python3 stubs/downloads.py PUERTO cert.pem key.pem llama-server.exe
 import io, json, ssl, sys, zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -25,7 +26,11 @@ class Handler(BaseHTTPRequestHandler):
         else:
             self.send_error(404)
             return
-        self.send_response(200)
+        start = int(self.headers.get("Range", "bytes=0-")[6:].split("-")[0])   # retomar: "bytes=N-"
+        self.send_response(206 if start else 200)
+        if start:
+            self.send_header("Content-Range", "bytes %d-%d/%d" % (start, len(body) - 1, len(body)))
+        body = body[start:]
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
         self.wfile.write(body)

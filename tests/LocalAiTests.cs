@@ -61,6 +61,8 @@ namespace MelriVan.Windows.Tests {
     public void InstallUnpacksTheProgramAndTheModel() {
       using (var site = Downloads.Start())
       using (var app = site.Open()) {
+        Directory.CreateDirectory(app.LocalData("llm"));
+        File.WriteAllBytes(app.LocalData("llm", "llama.zip"), new byte[100]);   // lo cortado de otra versión
         Assert.Equal("ok", app.Call("MelriVanWindows.AiInstall(\"rapida\")"));
         Assert.Contains("\"install\":\"descargando", app.Call("MelriVanWindows.AiInfo()"));
         var info = app.Until("MelriVanWindows.AiInfo()", r => !r.Contains("\"install\":\"descargando"));
