@@ -148,7 +148,7 @@ namespace MelriVan.Windows {
       try {
         var files = new DirectoryInfo(dir).GetFiles("*.mp4").OrderBy(f => f.Name).ToList();
         var total = files.Sum(f => f.Length);
-        var limit = (long)maxGb * 1073741824L;
+        var limit = maxGb * 1073741824L;
         foreach (var f in files.Take(Math.Max(0, files.Count - 1))) {
           if (total <= limit) break;
           try { var l = f.Length; f.Delete(); total -= l; } catch { }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Microsoft.Win32;
 
 namespace MelriVan.Windows {
   static class Settings {
@@ -11,7 +10,7 @@ namespace MelriVan.Windows {
       var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelriVan", "url.txt");
       if (File.Exists(file)) {
         var u = File.ReadAllText(file).Trim();
-        Uri parsed; if (Uri.TryCreate(u, UriKind.Absolute, out parsed)) return u;
+        if (Uri.TryCreate(u, UriKind.Absolute, out _)) return u;
       }
       return null;
     }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using System.Reflection;
-using Microsoft.Win32;
 
 namespace MelriVan.Windows {
 
