@@ -199,9 +199,9 @@ internal static class Camera {
     Directory.CreateDirectory(dir);
     var safe = new string((label ?? "").Where(c => char.IsLetterOrDigit(c) || c == ' ' || c == '-').ToArray()).Trim();
     var path = Path.Combine(dir, now.ToString("HH-mm-ss") + (safe.Length > 0 ? " " + safe : "") + ".mp4");
-    const string sub = "-hide_banner -loglevel error";
+    const string quiet = "-hide_banner -loglevel error";
     var prefix = (url.StartsWith("rtsp", StringComparison.OrdinalIgnoreCase) ? "-rtsp_transport tcp " : "")
-               + sub + " -i \"" + url.Replace("\"", "") + "\" -t " + secs + " -an ";
+               + quiet + " -i \"" + url.Replace("\"", "") + "\" -t " + secs + " -an ";
     // Primero se adapta y comprime; si eso falla, se copia el stream tal cual.
     foreach (var variant in new[] {
       "-vf scale=640:-2 -r 10 -c:v libx264 -preset veryfast -crf 30 -pix_fmt yuv420p",
@@ -335,7 +335,7 @@ internal static class Camera {
     foreach (var (ip, mask) in nets) {
       var m = ToUint(mask); if (~m > 1023) m = 0xFFFFFC00;      // barre como mucho 1022 vecinos
       var netu = ToUint(ip) & m; var last = netu | ~m;
-      for (uint a = netu + 1, _ = last - 1; a <= _ && a > 0; a++) { if (!mine.Contains(a)) targets.Add(a); }
+      for (uint a = netu + 1, end = last - 1; a <= end && a > 0; a++) { if (!mine.Contains(a)) targets.Add(a); }
     }
     var found = new ConcurrentBag<string>();
     var gate = new SemaphoreSlim(128);
@@ -378,7 +378,7 @@ internal static class Camera {
       };
       p.Start();
       var err = p.StandardError.ReadToEndAsync();
-      var ms = new System.IO.MemoryStream();
+      var ms = new MemoryStream();
       // Output and errors are read concurrently for the same reason as in Run.
       var copy = p.StandardOutput.BaseStream.CopyToAsync(ms);
       if (!p.WaitForExit(timeoutMs)) {

@@ -121,15 +121,15 @@ namespace MelriVan.Windows {
                     if (clase == null) return best;
                     foreach (string tarjeta in clase.GetSubKeyNames().Where(n => Regex.IsMatch(n, @"^\d{4}$"))) {
                         try {
-                            using (RegistryKey lista = clase.OpenSubKey(tarjeta)) {
-                                string nombre = lista?.GetValue("DriverDesc") as string ?? "";
+                            using (RegistryKey clave = clase.OpenSubKey(tarjeta)) {
+                                string nombre = clave?.GetValue("DriverDesc") as string ?? "";
                                 if (nombre.Length == 0 || nombre.IndexOf("Microsoft Basic", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                                 long mem = 0;
-                                object d64 = lista.GetValue("HardwareInformation.qwMemorySize");
+                                object d64 = clave.GetValue("HardwareInformation.qwMemorySize");
                                 if (d64 is long) mem = (long)d64;
                                 else if (d64 is byte[] && ((byte[])d64).Length >= 8) mem = BitConverter.ToInt64((byte[])d64, 0);
                                 if (mem == 0) {
-                                    object d32 = lista.GetValue("HardwareInformation.MemorySize");
+                                    object d32 = clave.GetValue("HardwareInformation.MemorySize");
                                     if (d32 is int) mem = (uint)(int)d32;
                                     else if (d32 is byte[] && ((byte[])d32).Length >= 4) mem = BitConverter.ToUInt32((byte[])d32, 0);
                                 }

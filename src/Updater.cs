@@ -40,7 +40,7 @@ namespace MelriVan.Windows {
         File.WriteAllText(script,
           "@echo off\r\n" +
           ":wait\r\n" +
-          string.Format("tasklist /fi \"PID eq {0}\" | find \"{1}\" >nul && (timeout /t 1 /nobreak >nul & goto wait)\r\n", me.Id, me.Id) +
+          string.Format("tasklist /fi \"PID eq {0}\" | find \"{0}\" >nul && (timeout /t 1 /nobreak >nul & goto wait)\r\n", me.Id) +
           "copy /y \"" + NewExe + "\" \"" + exe + "\" >nul && del \"" + NewExe + "\"\r\n" +
           "start \"\" \"" + exe + "\"\r\n");
         Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + script + "\"") { CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, UseShellExecute = false });
